@@ -1,0 +1,103 @@
+// Stand-in for the native half of the mixed-mode image, which does not exist off Windows: the C
+// runtime's start-up support, ATL, MFC and Win32. It holds only the members that Module1 calls, and
+// does no native work.
+using b;
+
+namespace b
+{
+	internal class Progress
+	{
+		internal enum State
+		{
+			None
+		}
+	}
+
+	internal struct k
+	{
+	}
+
+	// g and LanguageSupport hold a GCHandle as a long in their first 8 bytes.
+	internal struct g
+	{
+		internal long handle;
+	}
+
+	internal struct LanguageSupport
+	{
+		internal long handle;
+	}
+
+	internal enum __enative_startup_state
+	{
+		__uninitialized
+	}
+}
+
+namespace ATL
+{
+	internal struct c
+	{
+	}
+
+	internal struct d
+	{
+	}
+
+	internal struct IAtlStringMgr
+	{
+	}
+}
+
+internal struct HINSTANCE__
+{
+}
+
+internal struct CWinApp
+{
+}
+
+internal struct _EXCEPTION_POINTERS
+{
+}
+
+internal partial class Module1
+{
+	// No DLL entry point is running.
+	internal static uint __native_dllmain_reason = uint.MaxValue;
+	internal static uint __native_vcclrit_reason = uint.MaxValue;
+	internal static __enative_startup_state __native_startup_state;
+	internal static bool ai;
+	internal static bool al;
+	internal static bool ap;
+	internal static int am;
+
+	// No per-process or native initializers are linked in.
+	internal static bool bm()
+	{
+		return false;
+	}
+
+	internal static bool bn()
+	{
+		return false;
+	}
+
+	internal static unsafe void bz(LanguageSupport* t)
+	{
+		initialized = 1;
+	}
+
+	// There is no native exit work to run here.
+	internal static void cc()
+	{
+	}
+
+	internal static void _app_exit_callback()
+	{
+	}
+
+	internal static void _exit_callback()
+	{
+	}
+}
