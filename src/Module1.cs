@@ -158,7 +158,7 @@ internal partial class Module1
 	{
 		// File.Open with only a mode asks for read-write access and no sharing, so the source file
 		// must be writable and not open elsewhere. A missing file throws.
-		Stream stream = File.Open(Marshal.PtrToStringUni(new IntPtr(srcBamlFile)), FileMode.Open);
+		using Stream stream = File.Open(Marshal.PtrToStringUni(new IntPtr(srcBamlFile)), FileMode.Open);
 		// Localizability of each element is resolved by reflection over its types.
 		BamlLocalizer bamlLocalizer = new BamlLocalizer(stream, new BamlLocalizabilityByReflection(null));
 		BamlLocalizationDictionaryEnumerator enumerator = bamlLocalizer.ExtractResources().GetEnumerator();
@@ -190,7 +190,7 @@ internal partial class Module1
 		// The translated entries are read before the source is opened, so a bad temp file fails
 		// without touching the source or destination.
 		WpfLocEntry[] array = WpfLocEntry.Load(Marshal.PtrToStringUni(new IntPtr(tmpFile)));
-		Stream stream = File.Open(Marshal.PtrToStringUni(new IntPtr(srcBamlFile)), FileMode.Open);
+		using Stream stream = File.Open(Marshal.PtrToStringUni(new IntPtr(srcBamlFile)), FileMode.Open);
 		BamlLocalizer bamlLocalizer = new BamlLocalizer(stream, new BamlLocalizabilityByReflection(null));
 		BamlLocalizationDictionary bamlLocalizationDictionary = new BamlLocalizationDictionary();
 		for (int i = 0; i < array.Length; i++)
@@ -207,7 +207,7 @@ internal partial class Module1
 			bamlLocalizationDictionary.Add(key, value);
 		}
 		// FileMode.Create truncates an existing destination.
-		Stream dstStream = File.Open(Marshal.PtrToStringUni(new IntPtr(dstBamlFile)), FileMode.Create);
+		using Stream dstStream = File.Open(Marshal.PtrToStringUni(new IntPtr(dstBamlFile)), FileMode.Create);
 		// Resources that are not in the dictionary are copied from the source with their original
 		// content.
 		bamlLocalizer.UpdateBaml(dstStream, bamlLocalizationDictionary);
