@@ -1,4 +1,4 @@
-using b;
+using CrtImplementationDetails;
 using NetResExe;
 using NetResUtil;
 using System;
@@ -36,7 +36,7 @@ internal partial class Module1
 	[FixedAddressValueType]
 	internal static unsafe delegate*<void>* __onexitend_app_domain;
 	[FixedAddressValueType]
-	internal static k nativeStatus;
+	internal static NativeStatus nativeStatus;
 
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 	[SuppressUnmanagedCodeSecurity]
@@ -45,11 +45,11 @@ internal partial class Module1
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static unsafe extern ATL.c* ConstructString(ATL.c* p0, char* p1);
+	public static unsafe extern ATL.CString* ConstructString(ATL.CString* p0, char* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static unsafe extern void DestroyWideString(ATL.d* p0);
+	public static unsafe extern void DestroyWideString(ATL.CStringW* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
@@ -57,15 +57,15 @@ internal partial class Module1
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static unsafe extern ATL.d* ConstructWideString(ATL.d* p0, IAtlStringMgr* p1);
+	public static unsafe extern ATL.CStringW* ConstructWideString(ATL.CStringW* p0, IAtlStringMgr* p1);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static unsafe extern char* GetWideStringBuffer(ATL.d* p0);
+	public static unsafe extern char* GetWideStringBuffer(ATL.CStringW* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
-	public static unsafe extern void DestroyString(ATL.c* p0);
+	public static unsafe extern void DestroyString(ATL.CString* p0);
 
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
@@ -352,7 +352,7 @@ internal partial class Module1
 		{
 			// The message is stored in the handle first so the catch blocks can read it through
 			// GetHandleTarget.
-			SetHandleTarget((g*)t, "The C++ module failed to load.\n");
+			SetHandleTarget((gcroot*)t, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -372,7 +372,7 @@ internal partial class Module1
 			{
 				Cleanup(t, exception);
 			}
-			ThrowModuleLoadException(GetHandleTarget((g*)t), exception);
+			ThrowModuleLoadException(GetHandleTarget((gcroot*)t), exception);
 		}
 		catch
 		{
@@ -380,7 +380,7 @@ internal partial class Module1
 			{
 				Cleanup(t, null);
 			}
-			ThrowModuleLoadException(GetHandleTarget((g*)t), (Exception)null);
+			ThrowModuleLoadException(GetHandleTarget((gcroot*)t), (Exception)null);
 		}
 	}
 
@@ -394,7 +394,7 @@ internal partial class Module1
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe g* SetHandleTarget(g* @return, string t)
+	internal static unsafe gcroot* SetHandleTarget(gcroot* @return, string t)
 	{
 		// The handle stored at @return must already be allocated. This only replaces its target.
 		GCHandle gCHandle = (GCHandle)new IntPtr(*(long*)@return);
@@ -402,7 +402,7 @@ internal partial class Module1
 		return @return;
 	}
 
-	internal static unsafe string GetHandleTarget(g* t)
+	internal static unsafe string GetHandleTarget(gcroot* t)
 	{
 		GCHandle gCHandle = (GCHandle)new IntPtr(*(long*)t);
 		// The cast throws if the target is not a string, and returns null if the target is null.

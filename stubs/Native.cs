@@ -1,9 +1,9 @@
 // Stand-in for the native half of the mixed-mode image, which does not exist off Windows: the C
 // runtime's start-up support, ATL, MFC and Win32. It holds only the members that Module1 calls, and
 // does no native work.
-using b;
+using CrtImplementationDetails;
 
-namespace b
+namespace CrtImplementationDetails
 {
 	internal class Progress
 	{
@@ -13,12 +13,12 @@ namespace b
 		}
 	}
 
-	internal struct k
+	internal struct NativeStatus
 	{
 	}
 
-	// g and LanguageSupport hold a GCHandle as a long in their first 8 bytes.
-	internal struct g
+	// gcroot and LanguageSupport hold a GCHandle as a long in their first 8 bytes.
+	internal struct gcroot
 	{
 		internal long handle;
 	}
@@ -36,11 +36,11 @@ namespace b
 
 namespace ATL
 {
-	internal struct c
+	internal struct CString
 	{
 	}
 
-	internal struct d
+	internal struct CStringW
 	{
 	}
 

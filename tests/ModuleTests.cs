@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using CrtImplementationDetails;
 using Xunit;
 
 // Module1's start-up rules share its static state, so they stand in one class.
@@ -33,7 +34,7 @@ public unsafe class ModuleTests {
     [Fact]
     public void InitializeCountsUpAndDomainUnloadCountsDownOnce() {
         long holder = (long) (IntPtr) GCHandle.Alloc(null);
-        b.LanguageSupport* t = (b.LanguageSupport*) &holder;
+        LanguageSupport* t = (LanguageSupport*) &holder;
         Module1.ResetInitialized();
         Module1.ResetUninitialized();
         int before = Module1.am;
@@ -43,7 +44,7 @@ public unsafe class ModuleTests {
 
         Module1.Initialize(t);
         Assert.Equal(before + 1, Module1.am);
-        Assert.Equal("The C++ module failed to load.\n", Module1.GetHandleTarget((b.g*) t));
+        Assert.Equal("The C++ module failed to load.\n", Module1.GetHandleTarget((gcroot*) t));
 
         Module1.DomainUnload(null, EventArgs.Empty);
         Module1.DomainUnload(null, EventArgs.Empty);
