@@ -233,7 +233,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsNativeInit()
 	{
-		return ((bm() && !ai) || (bn() && !al && __native_startup_state == __enative_startup_state.__uninitialized)) ? true : false;
+		return ((HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized)) ? true : false;
 	}
 
 	internal static void ResetInitialized()
@@ -278,18 +278,18 @@ internal partial class Module1
 
 	internal static unsafe int ExitCallback(void* cookie)
 	{
-		// The exit callback runs before any flag is cleared. When ap is set, _cexit runs and the
-		// native startup state returns to __uninitialized, so a later startup sees it as not yet
-		// done.
+		// The exit callback runs before any flag is cleared. When initializedNativeFromCctor is set,
+		// _cexit runs and the native startup state returns to __uninitialized, so a later startup
+		// sees it as not yet done.
 		_exit_callback();
-		ai = false;
-		if (ap)
+		initializedPerProcess = false;
+		if (initializedNativeFromCctor)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			ap = false;
+			initializedNativeFromCctor = false;
 		}
-		al = false;
+		initializedNative = false;
 		return 0;
 	}
 
@@ -301,13 +301,13 @@ internal partial class Module1
 		// work once. It also does nothing unless initialized is nonzero.
 		if (initialized != 0 && Interlocked.Exchange(ref uninitialized, 1) == 0)
 		{
-			// The decrement is taken before the callback runs. Only the call that brings am to
-			// zero goes on to cc().
-			bool num = Interlocked.Decrement(ref am) == 0;
+			// The decrement is taken before the callback runs. Only the call that brings domainCount
+			// to zero goes on to UninitializeDefaultDomain().
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			_app_exit_callback();
-			if (num)
+			if (lastDomain)
 			{
-				cc();
+				UninitializeDefaultDomain();
 			}
 		}
 	}
@@ -318,13 +318,13 @@ internal partial class Module1
 	{
 		try
 		{
-			// This mirrors DomainUnload: am is decremented once, and cc() runs only when it
-			// reaches zero.
-			bool num = Interlocked.Decrement(ref am) == 0;
+			// This mirrors DomainUnload: domainCount is decremented once, and
+			// UninitializeDefaultDomain() runs only when it reaches zero.
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			RunAppExitCallback();
-			if (num)
+			if (lastDomain)
 			{
-				cc();
+				UninitializeDefaultDomain();
 			}
 		}
 		catch (Exception item)
@@ -359,12 +359,12 @@ internal partial class Module1
 			}
 			finally
 			{
-				Interlocked.Increment(ref am);
+				Interlocked.Increment(ref domainCount);
 				flag = true;
 			}
 			// Anything thrown from here on undoes the increment through Cleanup before the load
 			// exception is raised.
-			bz(t);
+			InitializeModule(t);
 		}
 		catch (Exception exception)
 		{

@@ -67,29 +67,29 @@ internal partial class Module1
 	internal static uint __native_dllmain_reason = uint.MaxValue;
 	internal static uint __native_vcclrit_reason = uint.MaxValue;
 	internal static __enative_startup_state __native_startup_state;
-	internal static bool ai;
-	internal static bool al;
-	internal static bool ap;
-	internal static int am;
+	internal static bool initializedPerProcess;
+	internal static bool initializedNative;
+	internal static bool initializedNativeFromCctor;
+	internal static int domainCount;
 
 	// No per-process or native initializers are linked in.
-	internal static bool bm()
+	internal static bool HasPerProcess()
 	{
 		return false;
 	}
 
-	internal static bool bn()
+	internal static bool HasNative()
 	{
 		return false;
 	}
 
-	internal static unsafe void bz(LanguageSupport* t)
+	internal static unsafe void InitializeModule(LanguageSupport* t)
 	{
 		initialized = 1;
 	}
 
 	// There is no native exit work to run here.
-	internal static void cc()
+	internal static void UninitializeDefaultDomain()
 	{
 	}
 

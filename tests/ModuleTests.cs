@@ -37,18 +37,18 @@ public unsafe class ModuleTests {
         LanguageSupport* t = (LanguageSupport*) &holder;
         Module1.ResetInitialized();
         Module1.ResetUninitialized();
-        int before = Module1.am;
+        int before = Module1.domainCount;
 
         Module1.DomainUnload(null, EventArgs.Empty);
-        Assert.Equal(before, Module1.am);
+        Assert.Equal(before, Module1.domainCount);
 
         Module1.Initialize(t);
-        Assert.Equal(before + 1, Module1.am);
+        Assert.Equal(before + 1, Module1.domainCount);
         Assert.Equal("The C++ module failed to load.\n", Module1.GetHandleTarget((gcroot*) t));
 
         Module1.DomainUnload(null, EventArgs.Empty);
         Module1.DomainUnload(null, EventArgs.Empty);
-        Assert.Equal(before, Module1.am);
+        Assert.Equal(before, Module1.domainCount);
 
         Module1.FreeHandle(t);
         Assert.Equal(0L, holder);
@@ -58,10 +58,10 @@ public unsafe class ModuleTests {
 
     [Fact]
     public void ExitCallbackClearsItsFlags() {
-        Module1.ai = true;
-        Module1.al = true;
+        Module1.initializedPerProcess = true;
+        Module1.initializedNative = true;
         Assert.Equal(0, Module1.ExitCallback(null));
-        Assert.False(Module1.ai);
-        Assert.False(Module1.al);
+        Assert.False(Module1.initializedPerProcess);
+        Assert.False(Module1.initializedNative);
     }
 }
