@@ -189,20 +189,20 @@ internal partial class Module1
 	{
 		// The translated entries are read before the source is opened, so a bad temp file fails
 		// without touching the source or destination.
-		WpfLocEntry[] array = WpfLocEntry.Load(Marshal.PtrToStringUni(new IntPtr(tmpFile)));
+		WpfLocEntry[] entries = WpfLocEntry.Load(Marshal.PtrToStringUni(new IntPtr(tmpFile)));
 		using Stream stream = File.Open(Marshal.PtrToStringUni(new IntPtr(srcBamlFile)), FileMode.Open);
 		BamlLocalizer bamlLocalizer = new BamlLocalizer(stream, new BamlLocalizabilityByReflection(null));
 		BamlLocalizationDictionary bamlLocalizationDictionary = new BamlLocalizationDictionary();
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < entries.Length; i++)
 		{
-			WpfLocEntry wpfLocEntry = array[i];
+			WpfLocEntry wpfLocEntry = entries[i];
 			// The key must match the Uid, ClassName and PropertyName triple written by
 			// ExtractResources. If two entries share a key, Add throws.
 			BamlLocalizableResourceKey key = new BamlLocalizableResourceKey(wpfLocEntry.Uid, wpfLocEntry.ClassName, wpfLocEntry.PropertyName);
 			BamlLocalizableResource value = new BamlLocalizableResource
 			{
-				Content = array[i].Content,
-				Comments = array[i].Comments
+				Content = wpfLocEntry.Content,
+				Comments = wpfLocEntry.Comments
 			};
 			bamlLocalizationDictionary.Add(key, value);
 		}
@@ -327,11 +327,11 @@ internal partial class Module1
 				UninitializeDefaultDomain();
 			}
 		}
-		catch (Exception item)
+		catch (Exception exception)
 		{
 			// The failure is rethrown nested with the exception that caused the cleanup, so
 			// neither is lost.
-			ThrowNestedModuleLoadException(innerException, item);
+			ThrowNestedModuleLoadException(innerException, exception);
 		}
 		catch
 		{
@@ -388,24 +388,24 @@ internal partial class Module1
 	{
 		// The first 8 bytes at t hold the GCHandle as a long. It is freed and then zeroed, so the
 		// freed handle is not read again.
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(long*)t);
-		gCHandle.Free();
+		GCHandle handle = (GCHandle)new IntPtr(*(long*)t);
+		handle.Free();
 		*(long*)t = 0L;
 	}
 
 	[DebuggerStepThrough]
-	internal static unsafe gcroot* SetHandleTarget(gcroot* @return, string t)
+	internal static unsafe gcroot* SetHandleTarget(gcroot* t, string target)
 	{
-		// The handle stored at @return must already be allocated. This only replaces its target.
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(long*)@return);
-		gCHandle.Target = t;
-		return @return;
+		// The handle stored at t must already be allocated. This only replaces its target.
+		GCHandle handle = (GCHandle)new IntPtr(*(long*)t);
+		handle.Target = target;
+		return t;
 	}
 
 	internal static unsafe string GetHandleTarget(gcroot* t)
 	{
-		GCHandle gCHandle = (GCHandle)new IntPtr(*(long*)t);
+		GCHandle handle = (GCHandle)new IntPtr(*(long*)t);
 		// The cast throws if the target is not a string, and returns null if the target is null.
-		return (string)gCHandle.Target;
+		return (string)handle.Target;
 	}
 }
