@@ -220,7 +220,7 @@ internal partial class Module1
 	{
 		// This is false only when __native_dllmain_reason is 0 or 1 and __native_vcclrit_reason is
 		// uint.MaxValue. Any other combination allows managed initialization.
-		return (__native_dllmain_reason == uint.MaxValue ? 0 : 1) == 0 || (__native_vcclrit_reason == uint.MaxValue ? 0 : 1) != 0 || (((__native_dllmain_reason == 1) ? 1 : 0) == 0 && ((__native_dllmain_reason == 0) ? 1 : 0) == 0);
+		return __native_dllmain_reason == uint.MaxValue || __native_vcclrit_reason != uint.MaxValue || (__native_dllmain_reason != 1 && __native_dllmain_reason != 0);
 	}
 
 	internal static unsafe int KeepAliveCallback(void* cookie)
@@ -233,7 +233,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NeedsNativeInit()
 	{
-		return ((HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized)) ? true : false;
+		return (HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	internal static void ResetInitialized()
@@ -380,7 +380,7 @@ internal partial class Module1
 			{
 				Cleanup(t, null);
 			}
-			ThrowModuleLoadException(GetHandleTarget((gcroot*)t), (Exception)null);
+			ThrowModuleLoadException(GetHandleTarget((gcroot*)t), null);
 		}
 	}
 

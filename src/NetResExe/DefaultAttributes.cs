@@ -13,9 +13,9 @@ namespace NetResExe {
             DefinedAttributes = new Dictionary<object, LocalizabilityAttribute>();
             // A single unreadable instance is shared by every numeric, Boolean and Char entry.
             // Because of this, GetDefaultAttribute hands out copies rather than the stored object.
-            LocalizabilityAttribute unreadableAttribute = (LocalizabilityAttribute) new LocalizabilityAttribute(LocalizationCategory.None);
+            LocalizabilityAttribute unreadableAttribute = new LocalizabilityAttribute(LocalizationCategory.None);
             unreadableAttribute.Readability = Readability.Unreadable;
-            LocalizabilityAttribute attribute = (LocalizabilityAttribute) new LocalizabilityAttribute(LocalizationCategory.None);
+            LocalizabilityAttribute attribute = new LocalizabilityAttribute(LocalizationCategory.None);
             attribute.Modifiability = Modifiability.Unmodifiable;
             // Keys are Type objects, so a lookup hits only when given the exact Type. String is
             // not listed and falls through to the reference-type default.
@@ -39,24 +39,24 @@ namespace NetResExe {
                 LocalizabilityAttribute from = null;
                 DefinedAttributes.TryGetValue(type, out from);
                 // The copy keeps callers from changing the shared instance.
-                LocalizabilityAttribute newAttribute = (LocalizabilityAttribute) new LocalizabilityAttribute(from.Category);
+                LocalizabilityAttribute newAttribute = new LocalizabilityAttribute(from.Category);
                 newAttribute.Readability = from.Readability;
                 newAttribute.Modifiability = from.Modifiability;
                 return newAttribute;
             } else if (type is Type && ((Type) type).IsValueType) {
-                LocalizabilityAttribute attribute = (LocalizabilityAttribute) new LocalizabilityAttribute(LocalizationCategory.Inherit);
+                LocalizabilityAttribute attribute = new LocalizabilityAttribute(LocalizationCategory.Inherit);
                 attribute.Modifiability = Modifiability.Unmodifiable;
                 return attribute;
             } else {
                 // Reference types and keys that are not a Type at all inherit everything.
-                return (LocalizabilityAttribute) new LocalizabilityAttribute(LocalizationCategory.Inherit);
+                return new LocalizabilityAttribute(LocalizationCategory.Inherit);
             }
         }
 
         internal static LocalizabilityAttribute DefaultAttribute {
             get {
                 // Each get returns a new instance, so changing it never affects later callers.
-                return (LocalizabilityAttribute) new LocalizabilityAttribute(LocalizationCategory.Inherit);
+                return new LocalizabilityAttribute(LocalizationCategory.Inherit);
             }
         }
     }
